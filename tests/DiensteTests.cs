@@ -50,7 +50,6 @@ namespace V3.Tests
     public class DiensteTests : IClassFixture<FtpServer>
     {
         private const string Dienstschluessel = @"SYSTEM\CurrentControlSet\Services\";
-        private static readonly string V3Ordner = Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments) + @"\V3";
         private readonly FtpServer _Ftp;
 
         public DiensteTests(FtpServer ftp)
@@ -61,7 +60,7 @@ namespace V3.Tests
         [Fact]
         public void UpdateMitGleicherVersionLoeschtNurAndereVersionsordner()
         {
-            string dienstwurzel = V3Ordner + @"\Nordlicht Systeme AG\V3_Services\V3_KBMPruefung";
+            string dienstwurzel = EinstellungenTests.V3Ordner + @"\Nordlicht Systeme AG\V3_Services\V3_KBMPruefung";
             Directory.CreateDirectory(dienstwurzel + @"\" + _Ftp.Version);
             Directory.CreateDirectory(dienstwurzel + @"\0.9.0.0");
             using (RegistryKey dienst = Registry.LocalMachine.CreateSubKey(Dienstschluessel + "V3_KBMPruefung"))
@@ -125,10 +124,10 @@ namespace V3.Tests
         [Fact]
         public void LogUndLoeschen()
         {
-            File.Delete(V3Ordner + @"\V3-ServiceupdaterLog.txt");
+            File.Delete(EinstellungenTests.V3Ordner + @"\V3-ServiceupdaterLog.txt");
             new DiensteVerwalten().LogSchreiben("Eintrag 1");
             new DiensteVerwalten().LogSchreiben("Eintrag 2");
-            string[] zeilen = File.ReadAllLines(V3Ordner + @"\V3-ServiceupdaterLog.txt");
+            string[] zeilen = File.ReadAllLines(EinstellungenTests.V3Ordner + @"\V3-ServiceupdaterLog.txt");
             Assert.Equal(2, zeilen.Length);
             Assert.EndsWith(": Eintrag 2", zeilen[1]);
             DateTime.Parse(zeilen[0].Substring(0, zeilen[0].Length - ": Eintrag 1".Length));
@@ -143,7 +142,7 @@ namespace V3.Tests
         [Fact]
         public void DienstProtokolliertJedenDienstnamen()
         {
-            string log = V3Ordner + @"\V3-ServiceupdaterLog.txt";
+            string log = EinstellungenTests.V3Ordner + @"\V3-ServiceupdaterLog.txt";
             File.Delete(log);
             var dienst = new V3ServiceUpdater.V3ServiceUpdater();
             dienst.OnDebug();

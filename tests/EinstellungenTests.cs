@@ -13,7 +13,7 @@ namespace V3.Tests
 {
     public class EinstellungenTests
     {
-        private static readonly string V3Ordner = Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments) + @"\V3";
+        internal static readonly string V3Ordner = Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments) + @"\V3";
 
         [Fact]
         public void ConfigsWerdenAngelegtGelesenGeaendertUndLeereStationIDNeuVergeben()

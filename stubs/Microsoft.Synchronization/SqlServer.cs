@@ -56,11 +56,8 @@ namespace Microsoft.Synchronization.Data.SqlServer
 
         public SqlSyncProvider(string scopeName, SqlConnection connection)
         {
-            ScopeName = scopeName;
             _Verbindung = connection;
         }
-
-        public string ScopeName { get; private set; }
 
         internal override SqlConnection Verbindung
         {

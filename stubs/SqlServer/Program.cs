@@ -41,6 +41,7 @@ namespace SqlServerStandIn
     {
         // SQL_Latin1_General_CP1_CI_AS: LCID 0x0409, Sortierung 52
         private static readonly byte[] Sortierung = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
+        private const string NichtUnterstuetzt = "Nur SELECT * FROM <Tabelle> WHERE <Spalte> = @<Parameter> über sp_executesql wird unterstützt.";
         private static readonly Regex Abfrage = new Regex(@"^\s*SELECT\s+\*\s+FROM\s+(\w+)\s+WHERE\s+(\w+)\s*=\s*@(\w+)\s*;?\s*$", RegexOptions.IgnoreCase);
 
         private readonly TcpClient _Client;
@@ -68,7 +69,7 @@ namespace SqlServerStandIn
                         case 0x10: Senden(LoginAntwort(nachricht)); break;
                         case 0x03: Senden(RpcAusfuehren(nachricht)); break;
                         case 0x06: Senden(Done(0x0020, 0, 0)); break;
-                        default: Senden(Fehler(102, "Nur SELECT * FROM <Tabelle> WHERE <Spalte> = @<Parameter> über sp_executesql wird unterstützt.")); break;
+                        default: Senden(Fehler(102, NichtUnterstuetzt)); break;
                     }
                 }
             }
@@ -231,7 +232,7 @@ namespace SqlServerStandIn
             Match treffer = istExecuteSql && parameter.Count > 0 ? Abfrage.Match(parameter[0].Value ?? "") : Match.Empty;
             if (!treffer.Success)
             {
-                return Fehler(102, "Nur SELECT * FROM <Tabelle> WHERE <Spalte> = @<Parameter> über sp_executesql wird unterstützt.");
+                return Fehler(102, NichtUnterstuetzt);
             }
             return Abfragen(treffer.Groups[1].Value, treffer.Groups[2].Value, "@" + treffer.Groups[3].Value, parameter.Skip(2));
         }
