@@ -83,6 +83,40 @@ namespace V3.Tests
         }
 
         [Fact]
+        public void UpdateVergleichtVersionenTeilweiseUndBehaeltInstallierteVersion()
+        {
+            const string keinUpdate = "Der Dienst wurde erfolgreich geprüft, es wurde kein aktuelles Update gefunden.";
+            string dienstwurzel = EinstellungenTests.V3Ordner + @"\Nordlicht Systeme AG\V3_Services\V3_Datenbankreplikation";
+            string versionTxt = Path.Combine(_Ftp.Ordner, "V3_Services", "V3_Datenbankreplikation", "Version.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(versionTxt));
+            if (Directory.Exists(dienstwurzel)) Directory.Delete(dienstwurzel, true);
+
+            // Nicht installiert, Serverversion unlesbar, kein Dienstordner
+            File.WriteAllText(versionTxt, "unbekannt");
+            Assert.Equal(keinUpdate, new DiensteVerwalten().DienstUpdaten(enumKSDienstnamen.V3_Datenbankreplikation));
+
+            // Installiert ist 1.0.0.0, der Server hat das ältere 0.99.0.0
+            File.WriteAllText(versionTxt, "0.99.0.0");
+            Directory.CreateDirectory(dienstwurzel + @"\0.5.0.0");
+            Directory.CreateDirectory(dienstwurzel + @"\" + _Ftp.Version);
+            File.Copy(typeof(DiensteVerwalten).Assembly.Location, dienstwurzel + @"\" + _Ftp.Version + @"\V3_Datenbankreplikation.exe");
+            using (RegistryKey dienst = Registry.LocalMachine.CreateSubKey(Dienstschluessel + "V3_Datenbankreplikation"))
+            {
+                dienst.SetValue("ImagePath", dienstwurzel + @"\" + _Ftp.Version + @"\V3_Datenbankreplikation.exe");
+            }
+            try
+            {
+                Assert.Equal(keinUpdate, new DiensteVerwalten().DienstUpdaten(enumKSDienstnamen.V3_Datenbankreplikation));
+                Assert.True(Directory.Exists(dienstwurzel + @"\" + _Ftp.Version));
+                Assert.False(Directory.Exists(dienstwurzel + @"\0.5.0.0"));
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(Dienstschluessel + "V3_Datenbankreplikation");
+            }
+        }
+
+        [Fact]
         public void UpdateOhneVersionTxtMeldetFtpFehler()
         {
             using (var dienste = new DiensteVerwalten())
@@ -140,12 +174,16 @@ namespace V3.Tests
         }
 
         [Fact]
-        public void DienstProtokolliertJedenDienstnamen()
+        public void DienstProtokolliertJedenDienstnamenUndEndetNachSigterm()
         {
             string log = EinstellungenTests.V3Ordner + @"\V3-ServiceupdaterLog.txt";
             File.Delete(log);
-            var dienst = new V3ServiceUpdater.V3ServiceUpdater();
-            dienst.OnDebug();
+            string sperrdatei = Path.Combine(Path.GetTempPath(), "V3ServiceUpdater" + Guid.NewGuid().ToString("N") + ".lock");
+            Process dienst = Process.Start(new ProcessStartInfo("mono-service", "--no-daemon -l:" + sperrdatei + " V3ServiceUpdater.exe")
+            {
+                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
+                UseShellExecute = false
+            });
             try
             {
                 string[] namen = Enum.GetNames(typeof(enumKSDienstnamen));
@@ -155,10 +193,13 @@ namespace V3.Tests
                 }
                 string inhalt = File.ReadAllText(log);
                 Assert.All(namen, n => Assert.Contains(": " + n + " : ", inhalt));
+
+                Process.Start("kill", "-TERM " + dienst.Id).WaitForExit();
+                Assert.True(dienst.WaitForExit(20000));
             }
             finally
             {
-                dienst.Stop();
+                if (!dienst.HasExited) dienst.Kill();
             }
         }
     }

@@ -55,6 +55,11 @@ namespace V3.Tests
 
             ConfigHelper.ConfigDBListeEintragEntfernen(@"srv\SQL" + "V3");
             Assert.Equal(new[] { "Data Source=srv2;Initial Catalog=V3;User ID=c" }, ConfigHelper.HoleConfigDBListe());
+
+            // Katalogname mit Leerzeichen
+            ConfigHelper.ConfigAnlegenDBListeErweitern(new SqlConnectionStringBuilder("Data Source=srv2;Initial Catalog=V3 Daten;User ID=d"));
+            ConfigHelper.ConfigDBListeEintragEntfernen("srv2" + "V3");
+            Assert.Equal(new[] { "Data Source=srv2;Initial Catalog=\"V3 Daten\";User ID=d" }, ConfigHelper.HoleConfigDBListe());
         }
 
         [Fact]

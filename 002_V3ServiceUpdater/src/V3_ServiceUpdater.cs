@@ -120,7 +120,6 @@ namespace V3ServiceUpdater
         static void Main()
         {
             ServiceBase.Run(new V3ServiceUpdater());
-            Thread.Sleep(-1);
         }
     }
 }

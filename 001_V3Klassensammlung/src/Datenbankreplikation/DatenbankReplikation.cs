@@ -384,8 +384,11 @@ namespace V3_Klassensammlung.Datenbankreplikation
                 }
                 catch (Exception ex) {
                     Console.WriteLine("Datenbankreplikation LoeschenReplikationseinstellungenBeiServerUndClient:" + Environment.NewLine + "Server wurde nicht gelöscht, siehe Fehlermeldungen:" + Environment.NewLine + ex.Message + Environment.NewLine);
-                    // Waits for a key press, which blocks when no console is attached.
-                    Console.ReadKey();
+                    // Waits for a key press only where a console is attached; without one ReadKey throws.
+                    if (!Console.IsInputRedirected)
+                    {
+                        Console.ReadKey();
+                    }
                 }
             }
             if (ClientConn != null)
@@ -398,7 +401,10 @@ namespace V3_Klassensammlung.Datenbankreplikation
                 catch (Exception ex)
                 {
                     Console.WriteLine("Datenbankreplikation LoeschenReplikationseinstellungenBeiServerUndClient:" + Environment.NewLine + "Client wurde nicht gelöscht, siehe Fehlermeldungen:" + Environment.NewLine + ex.Message + Environment.NewLine);
-                    Console.ReadKey();
+                    if (!Console.IsInputRedirected)
+                    {
+                        Console.ReadKey();
+                    }
                 }
             }
             

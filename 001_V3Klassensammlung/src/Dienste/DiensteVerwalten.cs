@@ -72,6 +72,10 @@ namespace V3_Klassensammlung.Dienste
                 {
                     continue;
                 }
+                finally
+                {
+                    sc.Dispose();
+                }
 
                 returnDienstnamenList.Add(dienst);
             }
@@ -162,11 +166,12 @@ namespace V3_Klassensammlung.Dienste
                 try
                 {
                     sc.Stop();
+                    sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                     ausgabe = "Dienst wurde beendet.";
                 }
                 catch (Exception ex)
                 {
-                    ausgabe = "InnerException: " + ex.InnerException.ToString() + Environment.NewLine + "Message: " + ex.Message.ToString();
+                    ausgabe = "InnerException: " + ex.InnerException?.ToString() + Environment.NewLine + "Message: " + ex.Message.ToString();
                 }
             }
             else
@@ -246,20 +251,14 @@ namespace V3_Klassensammlung.Dienste
             //Pfade konstruieren
             pfadVolleNeueInstallierDatei = Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments) + @"\V3\Nordlicht Systeme AG\V3_Services\" + dienstname.ToString() + @"\" + ftpVersionsInhalt + @"\" + dienstname.ToString() + ".exe";
             pfadZumOrdnerDienstwurzel = Path.GetDirectoryName(pfadVolleNeueInstallierDatei);
-            int alteVersionsnummer = -1;
-            int neueVersionsnummer = 0;
+            Version alteVersionsnummer;
+            Version neueVersionsnummer;
 
-            int.TryParse(einstellungsWert.Replace(".", ""), out alteVersionsnummer);
-            int.TryParse(ftpVersionsInhalt.Replace(".", ""), out neueVersionsnummer);
+            Version.TryParse(einstellungsWert, out alteVersionsnummer);
+            Version.TryParse(ftpVersionsInhalt, out neueVersionsnummer);
 
-            if (alteVersionsnummer < neueVersionsnummer)
+            if ((alteVersionsnummer ?? new Version(0, 0, 0, 0)) < (neueVersionsnummer ?? new Version(0, 0, 0, 0)))
             {
-                BeendeDienst(dienstname.ToString());
-                if(File.Exists(pfadZurAusfuehrendenDatei))
-                {
-                    rueckgabe = Installer.UninstallMe(pfadZurAusfuehrendenDatei);
-                }
-
                 FtpWebRequest reg2 = (FtpWebRequest)WebRequest.Create(FTPZipPath);
                 reg2.Method = WebRequestMethods.Ftp.DownloadFile;
                 reg2.Credentials = new NetworkCredential(user, passwort);
@@ -276,6 +275,7 @@ namespace V3_Klassensammlung.Dienste
                 }
                 MemoryStream memoryStream = new MemoryStream();
                 reponse2.GetResponseStream().CopyTo(memoryStream);
+                reponse2.Close();
                
 
                 if (!Directory.Exists(pfadZumOrdnerDienstwurzel))
@@ -303,19 +303,24 @@ namespace V3_Klassensammlung.Dienste
                     Installer.LoescheAlleDateienInPfad(pfadZumOrdnerDienstwurzel);
                     return "Die ZIP-Datei konnte nicht entpackt werden, Details: siehe Sentry! ->" + ex.ToString();
                 }
-                
+
+                BeendeDienst(dienstname.ToString());
+                if(File.Exists(pfadZurAusfuehrendenDatei))
+                {
+                    rueckgabe = Installer.UninstallMe(pfadZurAusfuehrendenDatei);
+                }
                 rueckgabe = Installer.InstallMe(pfadVolleNeueInstallierDatei);
             }
             else
             {
                 rueckgabe = "Der Dienst wurde erfolgreich geprüft, es wurde kein aktuelles Update gefunden.";
                 string pfadOrdnerAbOrdnerServicewurzel = Path.GetDirectoryName(pfadZumOrdnerDienstwurzel);
-                string[] directories = Directory.GetDirectories(pfadOrdnerAbOrdnerServicewurzel);
+                string[] directories = Directory.Exists(pfadOrdnerAbOrdnerServicewurzel) ? Directory.GetDirectories(pfadOrdnerAbOrdnerServicewurzel) : new string[0];
                 if(directories.Length > 1)
                 {
                     foreach(string dir in directories)
                     {
-                        if (!dir.Contains(ftpVersionsInhalt))
+                        if (!dir.Contains(ftpVersionsInhalt) && !dir.Contains(einstellungsWert))
                         {
                             string loeschErgebnis = Installer.LoescheAlleDateienInPfad(dir);
                             LogSchreiben(loeschErgebnis);

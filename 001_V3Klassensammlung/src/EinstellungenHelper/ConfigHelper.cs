@@ -305,16 +305,16 @@ namespace V3_Klassensammlung.EinstellungenHelper
             }
 
             System.Xml.XmlNode xmlElement = datenbankbezeichnung.SelectSingleNode("Datenbanken");
-            string bezeichnungDerDatenbank = Regex.Replace("a" + neuerConnectionString.DataSource, "[^0-9a-zA-Z]+", "");
+            string bezeichnungDerDatenbank = Regex.Replace("a" + neuerConnectionString.DataSource + neuerConnectionString.InitialCatalog, "[^0-9a-zA-Z]+", "");
 
-            System.Xml.XmlNode vorhandenerKnoten = xmlElement.SelectSingleNode(bezeichnungDerDatenbank + neuerConnectionString.InitialCatalog);
+            System.Xml.XmlNode vorhandenerKnoten = xmlElement.SelectSingleNode(bezeichnungDerDatenbank);
             if (vorhandenerKnoten != null)
             {
                 xmlElement.RemoveChild(vorhandenerKnoten);
             }
             
             System.Xml.XmlNode pathNode = null;
-            pathNode = datenbankbezeichnung.CreateElement(bezeichnungDerDatenbank + neuerConnectionString.InitialCatalog);
+            pathNode = datenbankbezeichnung.CreateElement(bezeichnungDerDatenbank);
             pathNode.InnerText = neuerConnectionString.ConnectionString;
             xmlElement.AppendChild(pathNode);
             try
