@@ -98,11 +98,12 @@ namespace V3.Tests
             // Installiert ist 1.0.0.0, der Server hat das ältere 0.99.0.0
             File.WriteAllText(versionTxt, "0.99.0.0");
             Directory.CreateDirectory(dienstwurzel + @"\0.5.0.0");
-            Directory.CreateDirectory(dienstwurzel + @"\" + _Ftp.Version);
-            File.Copy(typeof(DiensteVerwalten).Assembly.Location, dienstwurzel + @"\" + _Ftp.Version + @"\V3_Datenbankreplikation.exe");
+            string installierteDatei = dienstwurzel + @"\" + _Ftp.Version + @"\V3_Datenbankreplikation.exe";
+            Directory.CreateDirectory(Path.GetDirectoryName(installierteDatei));
+            File.Copy(typeof(DiensteVerwalten).Assembly.Location, installierteDatei);
             using (RegistryKey dienst = Registry.LocalMachine.CreateSubKey(Dienstschluessel + "V3_Datenbankreplikation"))
             {
-                dienst.SetValue("ImagePath", dienstwurzel + @"\" + _Ftp.Version + @"\V3_Datenbankreplikation.exe");
+                dienst.SetValue("ImagePath", installierteDatei);
             }
             try
             {
