@@ -150,7 +150,7 @@ namespace V3_Klassensammlung.EinstellungenHelper
         private static bool PruefeObXmlNodeVorhanden(enumConfigHelperNodename einstellungsname, enumConfigName configName)
         {
             //Lokale Variablen
-            bool niveau = false;
+            bool geaendert = false;
             System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
             System.Xml.XmlNode myRootNode;
             System.Xml.XmlNode einstellungsNode;
@@ -164,10 +164,10 @@ namespace V3_Klassensammlung.EinstellungenHelper
             {
                 einstellungsNode = myRootNode.AppendChild(doc.CreateElement(einstellungsname.ToString()));
                 einstellungsNode.InnerText = "";
-                niveau = true;
+                geaendert = true;
             }
-            niveau = PruefeSpezielleNodesAufInhalt(ref einstellungsNode) || niveau;
-            if (niveau)
+            geaendert = PruefeSpezielleNodesAufInhalt(ref einstellungsNode) || geaendert;
+            if (geaendert)
             {
                 try
                 {
@@ -195,18 +195,18 @@ namespace V3_Klassensammlung.EinstellungenHelper
         /// <returns></returns>
         private static bool PruefeSpezielleNodesAufInhalt(ref System.Xml.XmlNode node)
         {
-            bool niveau = false;
+            bool geaendert = false;
 
             if (node.Name == enumConfigHelperNodename.EinstellungStationID.ToString())
             {
                 if (String.IsNullOrWhiteSpace(node.InnerText))
                 {
                     node.InnerText = Guid.NewGuid().ToString();
-                    niveau = true;
+                    geaendert = true;
                 }
             }
            
-            return niveau;
+            return geaendert;
         }
 
         /// <summary>
@@ -294,17 +294,17 @@ namespace V3_Klassensammlung.EinstellungenHelper
                 doc.Save(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments) + @"\V3\Datenbanken.xml");
             }
 
-            System.Xml.XmlDocument datenbankbezeichnung = new System.Xml.XmlDocument();
+            System.Xml.XmlDocument datenbankenDoc = new System.Xml.XmlDocument();
             try
             {
-                datenbankbezeichnung.Load(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments) + @"\V3\Datenbanken.xml");
+                datenbankenDoc.Load(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments) + @"\V3\Datenbanken.xml");
             }
             catch (Exception)
             {
                 return;
             }
 
-            System.Xml.XmlNode xmlElement = datenbankbezeichnung.SelectSingleNode("Datenbanken");
+            System.Xml.XmlNode xmlElement = datenbankenDoc.SelectSingleNode("Datenbanken");
             string bezeichnungDerDatenbank = Regex.Replace("a" + neuerConnectionString.DataSource + neuerConnectionString.InitialCatalog, "[^0-9a-zA-Z]+", "");
 
             System.Xml.XmlNode vorhandenerKnoten = xmlElement.SelectSingleNode(bezeichnungDerDatenbank);
@@ -313,13 +313,12 @@ namespace V3_Klassensammlung.EinstellungenHelper
                 xmlElement.RemoveChild(vorhandenerKnoten);
             }
             
-            System.Xml.XmlNode pathNode = null;
-            pathNode = datenbankbezeichnung.CreateElement(bezeichnungDerDatenbank);
-            pathNode.InnerText = neuerConnectionString.ConnectionString;
-            xmlElement.AppendChild(pathNode);
+            System.Xml.XmlNode datenbankNode = datenbankenDoc.CreateElement(bezeichnungDerDatenbank);
+            datenbankNode.InnerText = neuerConnectionString.ConnectionString;
+            xmlElement.AppendChild(datenbankNode);
             try
             {
-                datenbankbezeichnung.Save(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments) + @"\V3\Datenbanken.xml");
+                datenbankenDoc.Save(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments) + @"\V3\Datenbanken.xml");
             }
             catch (Exception)
             {
@@ -330,11 +329,11 @@ namespace V3_Klassensammlung.EinstellungenHelper
 
         public static void ConfigDBListeEintragEntfernen(string serverBezeichnung)
         {
-            System.Xml.XmlDocument datenbankbezeichnung = new System.Xml.XmlDocument();
+            System.Xml.XmlDocument datenbankenDoc = new System.Xml.XmlDocument();
 
             try
             {
-                datenbankbezeichnung.Load(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments) + @"\V3\Datenbanken.xml");
+                datenbankenDoc.Load(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments) + @"\V3\Datenbanken.xml");
             }
             catch (Exception)
             {
@@ -343,7 +342,7 @@ namespace V3_Klassensammlung.EinstellungenHelper
 
             string bezeichnungDerDatenbank = Regex.Replace("a" + serverBezeichnung, "[^0-9a-zA-Z]+", "");
 
-            System.Xml.XmlNode xmlElement = datenbankbezeichnung.SelectSingleNode("Datenbanken");
+            System.Xml.XmlNode xmlElement = datenbankenDoc.SelectSingleNode("Datenbanken");
             System.Xml.XmlNode vorhandenerKnoten = xmlElement.SelectSingleNode(bezeichnungDerDatenbank);
 
             if (vorhandenerKnoten != null)
@@ -353,7 +352,7 @@ namespace V3_Klassensammlung.EinstellungenHelper
 
             try
             {
-                datenbankbezeichnung.Save(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments) + @"\V3\Datenbanken.xml");
+                datenbankenDoc.Save(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments) + @"\V3\Datenbanken.xml");
             }
             catch (Exception)
             {
@@ -382,17 +381,17 @@ namespace V3_Klassensammlung.EinstellungenHelper
             else
             {
                 List<String> dBListe = new List<String>();
-                System.Xml.XmlDocument datenbankbezeichnung = new System.Xml.XmlDocument();
+                System.Xml.XmlDocument datenbankenDoc = new System.Xml.XmlDocument();
                 try
                 {
-                    datenbankbezeichnung.Load(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments) + @"\V3\Datenbanken.xml");
+                    datenbankenDoc.Load(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments) + @"\V3\Datenbanken.xml");
                 }
                 catch (Exception)
                 {
                     return null;
                 }
 
-                System.Xml.XmlNode xmlElement = datenbankbezeichnung.SelectSingleNode("Datenbanken");
+                System.Xml.XmlNode xmlElement = datenbankenDoc.SelectSingleNode("Datenbanken");
 
                 foreach (System.Xml.XmlNode item in xmlElement.ChildNodes)
                 {
