@@ -171,7 +171,7 @@ namespace V3_Klassensammlung.Dienste
                 }
                 catch (Exception ex)
                 {
-                    ausgabe = "InnerException: " + ex.InnerException?.ToString() + Environment.NewLine + "Message: " + ex.Message.ToString();
+                    ausgabe = "InnerException: " + ex.InnerException?.ToString() + Environment.NewLine + "Message: " + ex.Message;
                 }
             }
             else
@@ -211,24 +211,24 @@ namespace V3_Klassensammlung.Dienste
             string FTPZipPath = "ftp://updates.example/V3_Services/" + dienstname + "/" + dienstname + ".zip";
             string user = "update-benutzer";
             string passwort = "<FTP_PASSWORT>";
-            string einstellungsWert = "";
+            string installierteVersion = "";
             string ftpVersionsInhalt = "";
             string pfadZurAusfuehrendenDatei = GetExecutablePathForService(dienstname.ToString(), RegistryView.Default, false);
             string pfadVolleNeueInstallierDatei;
             string pfadZumOrdnerDienstwurzel;
 
             //versionsdatei holen von FTP
-            FtpWebRequest reg = (FtpWebRequest)WebRequest.Create(FTPVersionsPath);
-            reg.Method = WebRequestMethods.Ftp.DownloadFile;
-            reg.Credentials = new NetworkCredential(user, passwort);
-            reg.UseBinary = true;
-            reg.UsePassive = true;
-            reg.KeepAlive = true;
+            FtpWebRequest req = (FtpWebRequest)WebRequest.Create(FTPVersionsPath);
+            req.Method = WebRequestMethods.Ftp.DownloadFile;
+            req.Credentials = new NetworkCredential(user, passwort);
+            req.UseBinary = true;
+            req.UsePassive = true;
+            req.KeepAlive = true;
             
             FtpWebResponse reponse;
             try
             {
-                reponse = (FtpWebResponse)reg.GetResponse();
+                reponse = (FtpWebResponse)req.GetResponse();
             }
             catch (Exception ex)
             {
@@ -244,7 +244,7 @@ namespace V3_Klassensammlung.Dienste
             //Versionsnummer der installierten datei auslesen
             if (File.Exists(pfadZurAusfuehrendenDatei))
             {
-                einstellungsWert = FileVersionInfo.GetVersionInfo(pfadZurAusfuehrendenDatei).FileVersion;
+                installierteVersion = FileVersionInfo.GetVersionInfo(pfadZurAusfuehrendenDatei).FileVersion;
             }
 
 
@@ -254,20 +254,20 @@ namespace V3_Klassensammlung.Dienste
             Version alteVersionsnummer;
             Version neueVersionsnummer;
 
-            Version.TryParse(einstellungsWert, out alteVersionsnummer);
+            Version.TryParse(installierteVersion, out alteVersionsnummer);
             Version.TryParse(ftpVersionsInhalt, out neueVersionsnummer);
 
             if ((alteVersionsnummer ?? new Version(0, 0, 0, 0)) < (neueVersionsnummer ?? new Version(0, 0, 0, 0)))
             {
-                FtpWebRequest reg2 = (FtpWebRequest)WebRequest.Create(FTPZipPath);
-                reg2.Method = WebRequestMethods.Ftp.DownloadFile;
-                reg2.Credentials = new NetworkCredential(user, passwort);
+                FtpWebRequest req2 = (FtpWebRequest)WebRequest.Create(FTPZipPath);
+                req2.Method = WebRequestMethods.Ftp.DownloadFile;
+                req2.Credentials = new NetworkCredential(user, passwort);
 
 
                 FtpWebResponse reponse2;
                 try
                 {
-                    reponse2 = (FtpWebResponse)reg2.GetResponse();
+                    reponse2 = (FtpWebResponse)req2.GetResponse();
                 }
                 catch (Exception ex)
                 {
@@ -283,10 +283,10 @@ namespace V3_Klassensammlung.Dienste
                     Directory.CreateDirectory(pfadZumOrdnerDienstwurzel);
                 }
 
-                string pfadEntpackterOrdnerUndDateiZumDienst = pfadZumOrdnerDienstwurzel + @"\" + enumKSDienstnamen.V3_Vertragspruefung.ToString() + ".zip";
+                string pfadZipDateiZumDienst = pfadZumOrdnerDienstwurzel + @"\" + enumKSDienstnamen.V3_Vertragspruefung.ToString() + ".zip";
                 try
                 {
-                    File.WriteAllBytes(pfadEntpackterOrdnerUndDateiZumDienst, memoryStream.ToArray());
+                    File.WriteAllBytes(pfadZipDateiZumDienst, memoryStream.ToArray());
                 }
                 catch (Exception ex)
                 {
@@ -296,7 +296,7 @@ namespace V3_Klassensammlung.Dienste
 
                 try
                 {
-                    ZipFile.ExtractToDirectory(pfadEntpackterOrdnerUndDateiZumDienst, pfadZumOrdnerDienstwurzel);
+                    ZipFile.ExtractToDirectory(pfadZipDateiZumDienst, pfadZumOrdnerDienstwurzel);
                 }
                 catch (Exception ex)
                 {
@@ -320,7 +320,7 @@ namespace V3_Klassensammlung.Dienste
                 {
                     foreach(string dir in directories)
                     {
-                        if (!dir.Contains(ftpVersionsInhalt) && !dir.Contains(einstellungsWert))
+                        if (!dir.Contains(ftpVersionsInhalt) && !dir.Contains(installierteVersion))
                         {
                             string loeschErgebnis = Installer.LoescheAlleDateienInPfad(dir);
                             LogSchreiben(loeschErgebnis);
