@@ -148,7 +148,7 @@ namespace V3_Klassensammlung.Datenbankreplikation
             //Erstellen Sie ein SqlDataReader-Objekt zum Lesen des Data Stream-Objektes
             SqlDataReader objDataReader;
 
-            object strWert = null;
+            object objWert = null;
 
             // Only opening and executing are guarded. A failure there returns null, which callers
             // treat the same as a missing setting.
@@ -177,7 +177,7 @@ namespace V3_Klassensammlung.Datenbankreplikation
             {
                 // The indexer throws if the column does not exist. That exception is outside the
                 // try and reaches the caller.
-                strWert = objDataReader[datenbankfeld];
+                objWert = objDataReader[datenbankfeld];
             }
             // Schließen Sie den DataReader und die Verbindungsobjekte
             try
@@ -191,7 +191,7 @@ namespace V3_Klassensammlung.Datenbankreplikation
             catch (Exception)
             {
             }
-            return strWert;
+            return objWert;
         }
 
         /// <summary>
@@ -346,12 +346,12 @@ namespace V3_Klassensammlung.Datenbankreplikation
             syncOrchestrator.Direction = enumRichtung;
             try
             {
-                SyncOperationStatistics syncStats = syncOrchestrator.Synchronize();
+                syncOrchestrator.Synchronize();
                 strMeldung = "V3_Datenbanksynchronisation: Die Synchronisation war erfolgreich.";
             }
             catch (Exception ex)
             {
-                strMeldung = "Meldung der Synchronisation: " + ex.Message.ToString() + Environment.NewLine;
+                strMeldung = "Meldung der Synchronisation: " + ex.Message + Environment.NewLine;
                 if (ex.InnerException != null)
                 {
                     strMeldung = strMeldung + Environment.NewLine + "InnerException: " +
