@@ -54,14 +54,14 @@ namespace V3ServiceUpdater
             {
                 // A new DiensteVerwalten is created for each cycle and disposed before the
                 // four-hour wait.
-                using (var _DNS = new DiensteVerwalten())
+                using (var _DiensteVerwalten = new DiensteVerwalten())
                 {
                     // Each enum value is updated once per cycle, in declaration order, and its
                     // result is logged as "name : message".
                     foreach (enumKSDienstnamen _Dienstname in Enum.GetValues(typeof(enumKSDienstnamen)))
                     {
-                        string _ErrMsg = _DNS.DienstUpdaten(_Dienstname);
-                        _DNS.LogSchreiben(_Dienstname.ToString() + " : " + _ErrMsg);
+                        string _ErrMsg = _DiensteVerwalten.DienstUpdaten(_Dienstname);
+                        _DiensteVerwalten.LogSchreiben(_Dienstname.ToString() + " : " + _ErrMsg);
                     }
                 }
                 // 4 Stunden warten
