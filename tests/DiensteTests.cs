@@ -50,6 +50,7 @@ namespace V3.Tests
     public class DiensteTests : IClassFixture<FtpServer>
     {
         private const string Dienstschluessel = @"SYSTEM\CurrentControlSet\Services\";
+        private const string KeinUpdate = "Der Dienst wurde erfolgreich geprüft, es wurde kein aktuelles Update gefunden.";
         private readonly FtpServer _Ftp;
 
         public DiensteTests(FtpServer ftp)
@@ -71,7 +72,7 @@ namespace V3.Tests
             {
                 using (var dienste = new DiensteVerwalten())
                 {
-                    Assert.Equal("Der Dienst wurde erfolgreich geprüft, es wurde kein aktuelles Update gefunden.", dienste.DienstUpdaten(enumKSDienstnamen.V3_KBMPruefung));
+                    Assert.Equal(KeinUpdate, dienste.DienstUpdaten(enumKSDienstnamen.V3_KBMPruefung));
                 }
                 Assert.True(Directory.Exists(dienstwurzel + @"\" + _Ftp.Version));
                 Assert.False(Directory.Exists(dienstwurzel + @"\0.9.0.0"));
@@ -85,7 +86,6 @@ namespace V3.Tests
         [Fact]
         public void UpdateVergleichtVersionenTeilweiseUndBehaeltInstallierteVersion()
         {
-            const string keinUpdate = "Der Dienst wurde erfolgreich geprüft, es wurde kein aktuelles Update gefunden.";
             string dienstwurzel = EinstellungenTests.V3Ordner + @"\Nordlicht Systeme AG\V3_Services\V3_Datenbankreplikation";
             string versionTxt = Path.Combine(_Ftp.Ordner, "V3_Services", "V3_Datenbankreplikation", "Version.txt");
             Directory.CreateDirectory(Path.GetDirectoryName(versionTxt));
@@ -93,7 +93,7 @@ namespace V3.Tests
 
             // Nicht installiert, Serverversion unlesbar, kein Dienstordner
             File.WriteAllText(versionTxt, "unbekannt");
-            Assert.Equal(keinUpdate, new DiensteVerwalten().DienstUpdaten(enumKSDienstnamen.V3_Datenbankreplikation));
+            Assert.Equal(KeinUpdate, new DiensteVerwalten().DienstUpdaten(enumKSDienstnamen.V3_Datenbankreplikation));
 
             // Installiert ist 1.0.0.0, der Server hat das ältere 0.99.0.0
             File.WriteAllText(versionTxt, "0.99.0.0");
@@ -107,7 +107,7 @@ namespace V3.Tests
             }
             try
             {
-                Assert.Equal(keinUpdate, new DiensteVerwalten().DienstUpdaten(enumKSDienstnamen.V3_Datenbankreplikation));
+                Assert.Equal(KeinUpdate, new DiensteVerwalten().DienstUpdaten(enumKSDienstnamen.V3_Datenbankreplikation));
                 Assert.True(Directory.Exists(dienstwurzel + @"\" + _Ftp.Version));
                 Assert.False(Directory.Exists(dienstwurzel + @"\0.5.0.0"));
             }
